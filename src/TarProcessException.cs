@@ -14,7 +14,7 @@ namespace Agilent.B1500.Archive.Tar
         /// text; Reason keeps only the outer message.
         /// </summary>
         public TarProcessException(ApplicationException e)
-            : base(e.InnerException is SystemException ? e.InnerException as SystemException : (e == null ? null : new SystemException(e.ToString())))
+            : base(e != null && e.InnerException is SystemException ? e.InnerException as SystemException : (e == null ? null : new SystemException(e.ToString())))
         {
             reason = e == null ? string.Empty : e.Message;
         }

@@ -495,9 +495,8 @@ namespace Agilent.B1500.Archive.Tar
 
             if (Directory.Exists(path)) {
 
-                // Directory names keep the platform separator; only file names are converted
-                // below.
-                writer.WriteDirectory(entry, new DirectoryInfo(path).LastWriteTimeUtc);
+                // Directory names, like file names below, are stored with the tar separator.
+                writer.WriteDirectory(entry.Replace(Path.DirectorySeparatorChar, tarDirectorySeparatorChar), new DirectoryInfo(path).LastWriteTimeUtc);
 
                 string[] files = Directory.GetFiles(path);
 
